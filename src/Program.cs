@@ -102,11 +102,21 @@ namespace PrintServerInstaller
                 Console.WriteLine("Introduce la dirección IP local de tu Raspberry Pi (servidor CUPS):");
                 Console.WriteLine("(Ejemplo habitual: 192.168.1.100 o la IP asignada en tu router)");
                 Console.ResetColor();
-                // The loop repeats until a non-blank address is typed.
+                // The loop repeats until a non-blank address is typed, and the installer ends when
+                // the input runs out without one.
                 while (string.IsNullOrEmpty(ip))
                 {
                     Console.Write("Dirección IP: ");
-                    ip = Console.ReadLine().Trim();
+                    string line = Console.ReadLine();
+                    if (line == null)
+                    {
+                        Console.ForegroundColor = ConsoleColor.Red;
+                        Console.WriteLine("[X] No se indicó la dirección IP del servidor: crea ip_servidor.txt junto al instalador.");
+                        Console.ResetColor();
+                        Environment.ExitCode = 1;
+                        return;
+                    }
+                    ip = line.Trim();
                 }
                 try
                 {

@@ -91,6 +91,9 @@ namespace PrintServerInstaller.Tests
         [Fact]
         public void TypedAddressIsAskedUntilGivenAndSavedAndInstallGoesOnWithoutServer()
         {
+            Assert.Contains("[X] No se indicó la dirección IP del servidor", Run("", 1, "/s"));
+            Assert.False(File.Exists(Path.Combine(Work, "Print_Server_Pi5", "ip_servidor.txt")));
+
             string output = Run("\n   \n127.0.0.1\n");
 
             Assert.Equal(3, Regex.Matches(output, "Dirección IP: ").Count);
@@ -139,7 +142,9 @@ namespace PrintServerInstaller.Tests
             Assert.Null(RunValue(Hkcu));
         }
 
-        string Run(string input, params string[] args)
+        string Run(string input, params string[] args) => Run(input, 0, args);
+
+        string Run(string input, int exitCode, params string[] args)
         {
             var psi = new ProcessStartInfo("mono")
             {
@@ -162,7 +167,7 @@ namespace PrintServerInstaller.Tests
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             Assert.Equal("", errors.Result);
-            Assert.Equal(0, p.ExitCode);
+            Assert.Equal(exitCode, p.ExitCode);
             return output;
         }
 
