@@ -288,7 +288,7 @@ namespace PrintServerInstaller
                 string exeTarget = Path.Combine(installDir, "Print_Server_Pi5.exe");
                 string iconPath = Path.Combine(installDir, "pirata.ico");
 
-                string vbsCode =
+                string shortcutCmd =
                     "$wsh = New-Object -ComObject WScript.Shell;\n" +
                     "$s = $wsh.CreateShortcut('" + shortcutPath.Replace("'", "''") + "');\n" +
                     "$s.TargetPath = '" + exeTarget.Replace("'", "''") + "';\n" +
@@ -296,7 +296,7 @@ namespace PrintServerInstaller
                     "$s.Description = 'Print_Server_Pi5 — HP LaserJet Monitor';\n" +
                     (File.Exists(iconPath) ? "$s.IconLocation = '" + iconPath.Replace("'", "''") + "';\n" : "") +
                     "$s.Save();\n";
-                RunPowerShell(vbsCode);
+                RunPowerShell(shortcutCmd);
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console.WriteLine("[OK] Acceso directo registrado en el Menú Inicio de Windows.");
                 Console.ResetColor();
